@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using Grass.Core.Erasure;
 using Grass.Core.Interfaces;
 using Grass.Core.Net;
 
@@ -187,7 +186,7 @@ public class RebalanceService : IDisposable
 
         // With fewer than DataShards records the file cannot be decoded at all, so no download is
         // attempted.
-        if (storedShards.Count < ErasureParameters.DataShards)
+        if (storedShards.Count < ErasureCoding.DataShards)
         {
             result.InsufficientShards = true;
             return result;
@@ -195,7 +194,7 @@ public class RebalanceService : IDisposable
 
         // Determine which shard indices are present vs missing (0–15)
         var presentIndices = new HashSet<int>(storedShards.Select(s => s.ShardIndex));
-        var missingIndices = Enumerable.Range(0, ErasureParameters.TotalShards)
+        var missingIndices = Enumerable.Range(0, ErasureCoding.TotalShards)
             .Where(i => !presentIndices.Contains(i))
             .ToList();
 
@@ -205,7 +204,7 @@ public class RebalanceService : IDisposable
 
         // For each missing shard index, we need 8+ available shards to reconstruct.
         // Download the available shards (up to 8 needed for decode, but all available used).
-        var downloadedShards = new byte[ErasureParameters.TotalShards][];
+        var downloadedShards = new byte[ErasureCoding.TotalShards][];
         int downloadCount = 0;
 
         foreach (var shardRecord in storedShards)
@@ -261,7 +260,7 @@ public class RebalanceService : IDisposable
 
         // Records can list 8 or more stored shards while fewer actually arrive after breaker
         // skips, fetch errors and hash mismatches, so the count is checked again on real bytes.
-        if (downloadCount < ErasureParameters.DataShards)
+        if (downloadCount < ErasureCoding.DataShards)
         {
             result.InsufficientShards = true;
             return result;
@@ -270,8 +269,8 @@ public class RebalanceService : IDisposable
         // Extract metadata from any downloaded shard to recover original file info,
         // and keep the payload of each shard for decoding
         ShardMetadata? metadata = null;
-        var payloads = new byte[ErasureParameters.TotalShards][];
-        for (int i = 0; i < ErasureParameters.TotalShards; i++)
+        var payloads = new byte[ErasureCoding.TotalShards][];
+        for (int i = 0; i < ErasureCoding.TotalShards; i++)
         {
             if (downloadedShards[i] is not null)
             {
@@ -293,15 +292,15 @@ public class RebalanceService : IDisposable
         // RS decode expects 16 shards ordered 0–15 where missing ones are null,
         // NOT 8 consecutive data + 8 consecutive parity ordered consecutively.
         int shardSize = payloads.First(s => s is not null)!.Length;
-        var availabilityFlags = new bool[ErasureParameters.TotalShards];
-        var rsShards = new byte[ErasureParameters.TotalShards][];
-        for (int i = 0; i < ErasureParameters.TotalShards; i++)
+        var availabilityFlags = new bool[ErasureCoding.TotalShards];
+        var rsShards = new byte[ErasureCoding.TotalShards][];
+        for (int i = 0; i < ErasureCoding.TotalShards; i++)
         {
             rsShards[i] = payloads[i] ?? new byte[shardSize];
             availabilityFlags[i] = payloads[i] is not null;
         }
 
-        // The 8 data plus 8 parity layout here must match ErasureParameters, since indices 0 to
+        // The 8 data plus 8 parity layout here must match ErasureCoding, since indices 0 to
         // TotalShards-1 are used as codec slot positions; any 8 present slots are enough to
         // rebuild the rest.
         var rs = ReedSolomon.NET.ReedSolomon.Create(8, 8);
@@ -354,7 +353,7 @@ public class RebalanceService : IDisposable
                 try
                 {
                     var success = await _transport.StoreShardAsync(
-                        endpoint, fileHash, missingIdx, ErasureParameters.TotalShards, shardData, ct);
+                        endpoint, fileHash, missingIdx, ErasureCoding.TotalShards, shardData, ct);
                     if (success)
                     {
                         _circuitBreakers.RecordSuccess(targetPeer.PeerId);
@@ -476,7 +475,7 @@ public class RebalanceService : IDisposable
                 {
                     try
                     {
-                        var stored = await _transport.StoreShardAsync(targetEp, fileHash, shardIdx, ErasureParameters.TotalShards, shardData, ct);
+                        var stored = await _transport.StoreShardAsync(targetEp, fileHash, shardIdx, ErasureCoding.TotalShards, shardData, ct);
                         if (stored)
                         {
                             // The new copy is recorded before the old assignment is removed, so a

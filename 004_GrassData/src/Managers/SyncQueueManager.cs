@@ -154,8 +154,9 @@ public class SyncQueueManager
     /// <summary>Remove items older than <paramref name="maxAgeDays"/> days.</summary>
     public async Task CleanupOldItemsAsync(int maxAgeDays = 7)
     {
-        // The cutoff is a UTC round-trip ("o") string and is compared as text against created_at.
-        var cutoff = DateTime.UtcNow.AddDays(-maxAgeDays).ToString("o");
+        // The cutoff is formatted like created_at (SQLite's UTC "yyyy-MM-dd HH:mm:ss"), since the
+        // two are compared as text.
+        var cutoff = DateTime.UtcNow.AddDays(-maxAgeDays).ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
         await _db.ExecuteAsync(
             "DELETE FROM sync_queue WHERE created_at < @cutoff",
             new SqliteParameter("@cutoff", cutoff));

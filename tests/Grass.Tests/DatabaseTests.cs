@@ -1,0 +1,77 @@
+using Grass.Data;
+using Grass.Data.Schema;
+using Microsoft.Data.Sqlite;
+
+namespace Grass.Tests;
+
+public class DatabaseTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("grass-db-").FullName;
+    private readonly byte[] _key = Enumerable.Range(1, 32).Select(i => (byte)i).ToArray();
+
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(_dir, true);
+    }
+
+    [Fact]
+    public async Task NewDatabaseIsEncryptedWithAllTablesAtCurrentVersion()
+    {
+        var path = Path.Combine(_dir, "grass.db");
+        var db = new DatabaseInitializer(path, _key).Initialize();
+
+        using var conn = db.CreateConnection();
+        Assert.Equal(SchemaBuilder.CurrentVersion, MigrationRunner.GetCurrentVersion(conn));
+        var tables = await db.QueryAsync("SELECT name FROM sqlite_master WHERE type = 'table'", r => r.GetString(0));
+        Assert.Empty(SchemaBuilder.TableNames.Except(tables));
+        // An encrypted file does not start with SQLite's plain-text header.
+        Assert.DoesNotContain("SQLite format 3", File.ReadAllText(path));
+    }
+
+    [Fact]
+    public void WrongKeyCannotOpenTheDatabase()
+    {
+        var path = Path.Combine(_dir, "grass.db");
+        new DatabaseInitializer(path, _key).Initialize();
+        SqliteConnection.ClearAllPools();
+
+        var other = new GrassDatabase(path, new byte[32]);
+        var ex = Assert.Throws<SqliteException>(() => other.CreateConnection().Dispose());
+        Assert.Contains("not a database", ex.Message);
+    }
+
+    [Fact]
+    public async Task OldSchemaIsMigratedToCurrentVersion()
+    {
+        var path = Path.Combine(_dir, "old.db");
+        var db = new GrassDatabase(path, _key);
+        using (var conn = db.CreateConnection())
+        using (var cmd = conn.CreateCommand())
+        {
+            // Version 3: backup_shards without stale_at and shard_hash, conflicts without remote_peer_id.
+            cmd.CommandText = """
+                CREATE TABLE schema_version (version INTEGER NOT NULL, applied_at TEXT NOT NULL DEFAULT (datetime('now')));
+                INSERT INTO schema_version (version) VALUES (3);
+                CREATE TABLE backup_shards (id INTEGER PRIMARY KEY AUTOINCREMENT, file_hash TEXT NOT NULL,
+                    shard_index INTEGER NOT NULL, peer_id TEXT NOT NULL, shard_size INTEGER NOT NULL,
+                    status TEXT NOT NULL DEFAULT 'pending', created_at TEXT NOT NULL DEFAULT (datetime('now')),
+                    verified_at TEXT, UNIQUE(file_hash, shard_index, peer_id));
+                INSERT INTO backup_shards (file_hash, shard_index, peer_id, shard_size, status) VALUES ('h', 0, 'p', 10, 'stored');
+                CREATE TABLE conflicts (id INTEGER PRIMARY KEY AUTOINCREMENT, file_path TEXT NOT NULL,
+                    local_version TEXT NOT NULL, remote_version TEXT NOT NULL, resolved INTEGER NOT NULL DEFAULT 0,
+                    created_at TEXT NOT NULL DEFAULT (datetime('now')));
+                """;
+            cmd.ExecuteNonQuery();
+        }
+
+        db = new DatabaseInitializer(path, _key).Initialize();
+
+        using (var conn = db.CreateConnection())
+            Assert.Equal(SchemaBuilder.CurrentVersion, MigrationRunner.GetCurrentVersion(conn));
+        Assert.Equal("stored", await db.ExecuteScalarAsync(
+            "SELECT status FROM backup_shards WHERE stale_at IS NULL AND shard_hash IS NULL"));
+        Assert.Equal(0L, await db.ExecuteScalarAsync("SELECT COUNT(remote_peer_id) FROM conflicts"));
+        Assert.Equal(0L, await db.ExecuteScalarAsync("SELECT COUNT(*) FROM sync_filters"));
+    }
+}
