@@ -1,3 +1,5 @@
+using Grass.Core.Models;
+
 namespace Grass.Core.Interfaces;
 
 /// <summary>
@@ -18,4 +20,17 @@ public interface IPeerTransport
     Task<byte[]?> RetrieveShardAsync(string endpoint, string fileHash, int shardIndex, CancellationToken ct);
 
     Task<bool> DeleteShardAsync(string endpoint, string fileHash, int shardIndex, CancellationToken ct);
+
+    Task<List<ManifestEntry>> GetManifestAsync(string endpoint, CancellationToken ct);
+
+    /// <summary>
+    /// Writes the peer's copy of a synced file to destinationPath; false when the peer refused it.
+    /// </summary>
+    Task<bool> DownloadFileAsync(string endpoint, string filePath, string destinationPath, IProgress<TransferProgress>? progress, CancellationToken ct);
+
+    /// <summary>Tells the peer a file changed or was deleted here, so it can fetch or delete it.</summary>
+    Task<bool> NotifyChangeAsync(string endpoint, string filePath, string sha256, string versionVector, bool deleted, CancellationToken ct);
+
+    /// <summary>Sends a file's contents, which the peer applies by version vector.</summary>
+    Task<bool> PushFileAsync(string endpoint, string filePath, string sha256, string versionVector, byte[] data, FileMetadataInfo? metadata, CancellationToken ct);
 }
