@@ -21,3 +21,46 @@ internal class LockedFileRetryItem
     public int RetryCount { get; set; }
     public DateTime NextRetryUtc { get; set; }
 }
+
+/// <summary>
+/// Remote operations that met a file another program holds open, kept until the file is free. An
+/// item waits longer after each failed try and is dropped after MaxRetries.
+/// </summary>
+internal class LockedFileRetryQueue
+{
+    private const int MaxRetries = 10;
+    private static readonly TimeSpan BaseDelay = TimeSpan.FromSeconds(2);
+    private readonly Dictionary<string, LockedFileRetryItem> _items = new(StringComparer.OrdinalIgnoreCase);
+    private readonly object _lock = new();
+
+    public int Count
+    {
+        get { lock (_lock) return _items.Count; }
+    }
+
+    /// <summary>A newer operation on the same file replaces the waiting one.</summary>
+    public void Enqueue(LockedFileRetryItem item)
+    {
+        item.NextRetryUtc = DateTime.UtcNow + BaseDelay;
+        lock (_lock) _items[item.FilePath] = item;
+    }
+
+    public List<LockedFileRetryItem> TakeDue()
+    {
+        lock (_lock)
+        {
+            var due = _items.Values.Where(i => i.NextRetryUtc <= DateTime.UtcNow).ToList();
+            foreach (var item in due) _items.Remove(item.FilePath);
+            return due;
+        }
+    }
+
+    /// <summary>False when the item has used up its tries and is dropped.</summary>
+    public bool Reschedule(LockedFileRetryItem item)
+    {
+        if (++item.RetryCount >= MaxRetries) return false;
+        item.NextRetryUtc = DateTime.UtcNow + BaseDelay * Math.Pow(2, item.RetryCount);
+        lock (_lock) _items.TryAdd(item.FilePath, item);
+        return true;
+    }
+}

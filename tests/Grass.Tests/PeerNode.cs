@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using Grass.Core.Backup;
 using Grass.Core.Crypto;
 using Grass.Core.Models;
+using Grass.SyncEngine;
 using Grass.Transport.Hosting;
 using Grass.Transport.Security;
 using Grass.Transport.Services;
@@ -20,7 +21,10 @@ public sealed class TaggedProtector : IDataProtector
         data.AsSpan().StartsWith(Tag) ? data[Tag.Length..] : throw new CryptographicException("Not protected here");
 }
 
-/// <summary>A whole peer: identity from KeyManager, database, shard store and a gRPC host on a free port.</summary>
+/// <summary>
+/// A whole peer: identity from KeyManager, database, shard store and a gRPC host on a free port.
+/// With an engine, the host's callbacks reach it as App wires them; without, they are recorded.
+/// </summary>
 public sealed class PeerNode : IAsyncDisposable
 {
     public TempDatabase Temp { get; } = new();
@@ -29,29 +33,41 @@ public sealed class PeerNode : IAsyncDisposable
     public ShardStore Store { get; private set; } = null!;
     public GrpcServerHost Host { get; private set; } = null!;
     public GrpcPeerTransport Transport { get; private set; } = null!;
+    public GrassSyncEngine? Engine { get; private set; }
     public string SyncRoot => Path.Combine(Temp.Dir, "sync");
     public List<ManifestEntry> Manifest { get; } = [];
     public ConcurrentQueue<string> Calls { get; } = new();
     public string Endpoint => $"127.0.0.1:{Host.BoundPort}";
     public string PinnedEndpoint => $"{Identity.PeerId}@{Endpoint}";
 
-    public static async Task<PeerNode> StartAsync(long offeredBytes = 1 << 30)
+    public static async Task<PeerNode> StartAsync(long offeredBytes = 1 << 30, bool withEngine = false)
     {
         var node = new PeerNode();
         node.Identity = await new KeyManager(Path.Combine(node.Temp.Dir, "keys"), new TaggedProtector()).GenerateKeysAsync();
         node.Credentials = new PeerTlsCredentials(node.Identity);
         node.Store = new ShardStore(Path.Combine(node.Temp.Dir, "shards"));
+        node.Transport = new GrpcPeerTransport(node.Credentials);
         Directory.CreateDirectory(node.SyncRoot);
+        if (withEngine)
+            node.Engine = new GrassSyncEngine(node.Temp.Db, node.Transport, node.SyncRoot,
+                Path.Combine(node.Temp.Dir, "history"), Path.Combine(node.Temp.Dir, "trash"), node.Identity.PeerId);
         node.Host = new GrpcServerHost(new TransportConfig(), node.Credentials,
-            () => node.Manifest,
+            () => node.Engine == null ? node.Manifest : node.Engine.ManifestManager.GetAllAsync().GetAwaiter().GetResult(),
             path => File.Exists(Path.Combine(node.SyncRoot, path)) ? Path.Combine(node.SyncRoot, path) : null,
             () => [],
             node.Temp.Db, node.Identity.PeerId,
-            (fp, sha, pid, vv, del) => node.Calls.Enqueue($"change {fp} {sha} {pid} {vv} {del}"),
+            (fp, sha, pid, vv, del) =>
+            {
+                if (node.Engine != null) _ = node.Engine.HandleRemoteChangeAsync(fp, sha, pid, vv, del);
+                else node.Calls.Enqueue($"change {fp} {sha} {pid} {vv} {del}");
+            },
             node.Store,
             storageRoot: node.SyncRoot,
             handlePushedFile: async (fp, sha, pid, vv, meta) =>
-                node.Calls.Enqueue($"push {fp} {pid} {vv} {meta?.LastWriteTimeUtc.Year} {await File.ReadAllTextAsync(Path.Combine(node.SyncRoot, fp + ".grass-partial"))}"),
+            {
+                if (node.Engine != null) await node.Engine.HandlePushedFileAsync(fp, sha, pid, vv, meta);
+                else node.Calls.Enqueue($"push {fp} {pid} {vv} {meta?.LastWriteTimeUtc.Year} {await File.ReadAllTextAsync(Path.Combine(node.SyncRoot, fp + ".grass-partial"))}");
+            },
             handlePing: (pid, candidates) => node.Calls.Enqueue($"ping {pid} {candidates}"),
             confirmStorage: (hash, index, size) =>
             {
@@ -60,12 +76,12 @@ public sealed class PeerNode : IAsyncDisposable
             });
         node.Host.SyncService.OfferedCapacityBytes = offeredBytes;
         await node.Host.StartAsync();
-        node.Transport = new GrpcPeerTransport(node.Credentials);
         return node;
     }
 
     public async ValueTask DisposeAsync()
     {
+        Engine?.Dispose();
         await Host.StopAsync();
         Temp.Dispose();
     }
