@@ -1,0 +1,2 @@
+// Stand-in for the Grass platform server (see ServerState.cs).
+GrassServer.GrassServerApp.Create(args).Run();
