@@ -16,7 +16,7 @@ using Grass.SyncEngine;
 using Grass.Transport.Hosting;
 using Grass.Transport.Security;
 using Grass.Transport.Services;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 
 namespace Grass.Client;
 
@@ -322,6 +322,8 @@ public partial class App : Application
             _trayIcon = (TaskbarIcon)FindResource("GrassTrayIcon");
             _trayIcon.Icon = TrayIconHelper.CreateTrayIcon("green");
             _trayIcon.ToolTipText = GetIdleTooltip();
+            // An icon declared as a resource is never loaded into a visual tree, so it is created here.
+            _trayIcon.ForceCreate(enablesEfficiencyMode: false);
 
             // Check for updates periodically (every 10 minutes)
             _updateCheckTimer = new System.Threading.Timer(
@@ -1657,7 +1659,7 @@ public partial class App : Application
 
         // Create and start rebalance service
         var shardManager = new ShardManager(AppServices.Database!);
-        var shardRepo = new ShardManagerAdapter(shardManager);
+        var shardRepo = new ShardRepositoryAdapter(shardManager);
         var rebalanceService = new RebalanceService(
             AppServices.PeerTransport!, AppServices.PeerConnection!,
             AppServices.ShardStore!, dbKey, AppServices.Identity!.PeerId,
@@ -1665,7 +1667,7 @@ public partial class App : Application
         rebalanceService.CycleCompleted += result =>
         {
             // Skipped cycles and cycles with no action are not logged.
-            if (!result.WasSkipped && result.Status != RebalanceStatus.NoAction)
+            if (!result.WasSkipped && result.Status != RebalanceStatus.Healthy)
                 Log($"[Rebalance] Cycle: {result.Status}, files={result.FilesProcessed}, " +
                     $"repaired={result.ShardsRepaired}, failed={result.ShardsFailed}, " +
                     $"under-replicated={result.UnderReplicatedCount}");

@@ -25,7 +25,7 @@ public static class GrassServerApp
         });
         SharingRoutes.Map(api);
         BackupRoutes.Map(api);
-        TelemetryRoutes.Map(api);
+        TelemetryRoutes.Map(app, api);
         return app;
     }
 

@@ -6,7 +6,8 @@ namespace GrassServer;
 /// <summary>Connection telemetry, the STUN server list and client updates.</summary>
 public static class TelemetryRoutes
 {
-    public static void Map(RouteGroupBuilder api)
+    /// <summary>Updates need no token: the client checks before anyone has signed in.</summary>
+    public static void Map(WebApplication app, RouteGroupBuilder api)
     {
         api.MapPost("/telemetry/connection", (ReportConnectionRequest r, HttpContext c, ServerState s) =>
         {
@@ -54,14 +55,14 @@ public static class TelemetryRoutes
             Servers = (s.Config["StunServers"] ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList(),
         }));
 
-        api.MapGet("/updates/check", (string current, ServerState s) =>
+        app.MapGet("/api/updates/check", (string current, ServerState s) =>
         {
             var newest = Releases(s).MaxBy(r => r.Version);
             var available = newest.Path != null && Version.TryParse(current, out var running) && newest.Version > running;
             return Results.Ok(new UpdateCheckResponse { UpdateAvailable = available, LatestVersion = newest.Version?.ToString() });
         });
 
-        api.MapGet("/updates/download/{version}", (string version, ServerState s) =>
+        app.MapGet("/api/updates/download/{version}", (string version, ServerState s) =>
             Releases(s).FirstOrDefault(r => r.Version.ToString() == version) is { Path: not null } release
                 ? Results.File(release.Path, "application/zip")
                 : Error(404, "No such version"));

@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using Grass.Core.Backup;
 using Grass.Data;
-using Grass.Data.Database.Entities;
 using Grass.Data.Managers;
 using Microsoft.Data.Sqlite;
 
