@@ -46,13 +46,16 @@ public class PeerConnectionTests
     public void PingHealthIsRecordedEachWayAndSurvivesRediscovery()
     {
         var service = new PeerConnectionService("me");
-        service.RecordInboundPing("p");
         service.OnPeerDiscovered("p", Candidates("1.1.1.1"));
+        service.RecordInboundPing("p");
         service.MarkOutboundReachable("p");
         service.RecordOutboundPing("p", false);
+        service.OnPeerDiscovered("p", Candidates("2.2.2.2"));
         service.RecordOutboundPing("ghost", true);
+        service.RecordInboundPing("ghost");
 
         var info = Assert.Single(service.GetDiscoveredPeers());
+        Assert.Equal("2.2.2.2:5000", info.ExternalEndpoint);
         Assert.True(info.InboundHealthy && info.OutboundReachable);
         Assert.False(info.OutboundHealthy);
         Assert.NotNull(info.LastInboundPingUtc);

@@ -52,7 +52,8 @@ public class PeerConnectionService
         lock (_lock)
         {
             _candidates[peerId] = candidates;
-            var info = GetOrAddPeer(peerId);
+            if (!_peers.TryGetValue(peerId, out var info))
+                _peers[peerId] = info = new PeerInfo { PeerId = peerId };
             info.LastSeen = DateTime.UtcNow;
             info.ExternalEndpoint = ChooseEndpoint(candidates) ?? info.ExternalEndpoint;
         }
@@ -99,12 +100,12 @@ public class PeerConnectionService
         }
     }
 
-    /// <summary>A peer that pings us is online even before its candidates reach us.</summary>
+    /// <summary>Only a registered peer is recorded: one known by its ping alone has no address to dial.</summary>
     public void RecordInboundPing(string peerId)
     {
         lock (_lock)
         {
-            var info = GetOrAddPeer(peerId);
+            if (!_peers.TryGetValue(peerId, out var info)) return;
             info.InboundHealthy = true;
             info.LastInboundPingUtc = DateTime.UtcNow;
             info.LastSeen = DateTime.UtcNow;
@@ -115,13 +116,6 @@ public class PeerConnectionService
     {
         lock (_lock)
             if (_peers.TryGetValue(peerId, out var info)) info.OutboundReachable = true;
-    }
-
-    private PeerInfo GetOrAddPeer(string peerId)
-    {
-        if (!_peers.TryGetValue(peerId, out var info))
-            _peers[peerId] = info = new PeerInfo { PeerId = peerId };
-        return info;
     }
 
     /// <summary>
