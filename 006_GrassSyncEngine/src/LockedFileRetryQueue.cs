@@ -33,11 +33,6 @@ internal class LockedFileRetryQueue
     private readonly Dictionary<string, LockedFileRetryItem> _items = new(StringComparer.OrdinalIgnoreCase);
     private readonly object _lock = new();
 
-    public int Count
-    {
-        get { lock (_lock) return _items.Count; }
-    }
-
     /// <summary>A newer operation on the same file replaces the waiting one.</summary>
     public void Enqueue(LockedFileRetryItem item)
     {

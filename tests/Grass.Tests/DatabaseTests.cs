@@ -6,20 +6,16 @@ namespace Grass.Tests;
 
 public class DatabaseTests : IDisposable
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("grass-db-").FullName;
+    private readonly TempDatabase _temp = new();
     private readonly byte[] _key = Enumerable.Range(1, 32).Select(i => (byte)i).ToArray();
 
-    public void Dispose()
-    {
-        SqliteConnection.ClearAllPools();
-        Directory.Delete(_dir, true);
-    }
+    public void Dispose() => _temp.Dispose();
 
     [Fact]
     public async Task NewDatabaseIsEncryptedWithAllTablesAtCurrentVersion()
     {
-        var path = Path.Combine(_dir, "grass.db");
-        var db = new DatabaseInitializer(path, _key).Initialize();
+        var path = Path.Combine(_temp.Dir, "grass.db");
+        var db = _temp.Db;
 
         using var conn = db.CreateConnection();
         Assert.Equal(SchemaBuilder.CurrentVersion, MigrationRunner.GetCurrentVersion(conn));
@@ -32,11 +28,9 @@ public class DatabaseTests : IDisposable
     [Fact]
     public void WrongKeyCannotOpenTheDatabase()
     {
-        var path = Path.Combine(_dir, "grass.db");
-        new DatabaseInitializer(path, _key).Initialize();
         SqliteConnection.ClearAllPools();
 
-        var other = new GrassDatabase(path, new byte[32]);
+        var other = new GrassDatabase(Path.Combine(_temp.Dir, "grass.db"), _key);
         var ex = Assert.Throws<SqliteException>(() => other.CreateConnection().Dispose());
         Assert.Contains("not a database", ex.Message);
     }
@@ -44,7 +38,7 @@ public class DatabaseTests : IDisposable
     [Fact]
     public async Task OldSchemaIsMigratedToCurrentVersion()
     {
-        var path = Path.Combine(_dir, "old.db");
+        var path = Path.Combine(_temp.Dir, "old.db");
         var db = new GrassDatabase(path, _key);
         using (var conn = db.CreateConnection())
         using (var cmd = conn.CreateCommand())
