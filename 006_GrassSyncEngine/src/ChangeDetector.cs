@@ -375,6 +375,10 @@ namespace Grass.SyncEngine
             {
                 // Only an empty folder is recreated. Its deleted contents are not restored here.
                 Directory.CreateDirectory(Path.Combine(_parentDir, _syncRootDirName));
+                // The root watcher went with the old folder, and the deletes it holds are the
+                // folder's own: both go, and the new folder is watched.
+                Stop();
+                Start();
             }
             catch (Exception ex)
             {

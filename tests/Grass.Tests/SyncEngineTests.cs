@@ -1,4 +1,6 @@
+using System.Text.Json;
 using Grass.Data.Managers;
+using Grass.SyncEngine;
 
 namespace Grass.Tests;
 
@@ -8,6 +10,7 @@ public class SyncEngineTests : IAsyncLifetime
     private PeerNode _a = null!;
     private PeerNode _b = null!;
     private bool _connected = true;
+    private readonly List<(string, string)> _otherPeers = [];
     private readonly List<string> _syncRequests = [];
 
     public async Task InitializeAsync()
@@ -15,7 +18,7 @@ public class SyncEngineTests : IAsyncLifetime
         _a = await PeerNode.StartAsync(withEngine: true);
         _b = await PeerNode.StartAsync(withEngine: true);
         await new SyncFilterManager(_a.Temp.Db).AddFilterAsync("*.log");
-        _a.Engine!.GetConnectedPeers = () => _connected ? [(_b.Identity.PeerId, _b.Endpoint)] : [];
+        _a.Engine!.GetConnectedPeers = () => _connected ? [(_b.Identity.PeerId, _b.Endpoint), .. _otherPeers] : [];
         _b.Engine!.GetConnectedPeers = () => _connected ? [(_a.Identity.PeerId, _a.Endpoint)] : [];
         _a.Engine.RequestSyncViaPeer = peerId =>
         {
@@ -24,6 +27,9 @@ public class SyncEngineTests : IAsyncLifetime
         };
         await _a.Engine.StartAsync();
         await _b.Engine.StartAsync();
+        // As App does when the hub relates the two devices.
+        await _a.Engine.ReconcileWithPeerAsync(_b.Identity.PeerId, _b.Endpoint);
+        await _b.Engine.ReconcileWithPeerAsync(_a.Identity.PeerId, _a.Endpoint);
     }
 
     public async Task DisposeAsync()
@@ -73,6 +79,19 @@ public class SyncEngineTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task KnownPeerNeverReconciledWithGetsNothing()
+    {
+        await using var backupHost = await PeerNode.StartAsync();
+        _otherPeers.Add((backupHost.Identity.PeerId, backupHost.Endpoint));
+
+        Write(_a, "private.txt", "mine");
+        await Until(() => Read(_b, "private.txt") == "mine", "the file on B");
+
+        Assert.Empty(backupHost.Calls);
+        Assert.Empty(await new SyncQueueManager(_a.Temp.Db).GetPendingAsync());
+    }
+
+    [Fact]
     public async Task DeleteMovesTheOtherCopyToTrashWhenceItIsRestored()
     {
         var full = Write(_a, "gone.txt", "keep me");
@@ -88,7 +107,24 @@ public class SyncEngineTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task EditsOnBothSidesWhileApartBecomeAConflictCopy()
+    public async Task FileDeletedWhileStoppedIsDeletedOnThePeer()
+    {
+        var full = Write(_a, "old.txt", "stale");
+        await Until(() => Read(_b, "old.txt") != null, "the file on B");
+        await _a.Engine!.StopAsync();
+        File.Delete(full);
+
+        using var restarted = new GrassSyncEngine(_a.Temp.Db, _a.Transport, _a.SyncRoot,
+            Path.Combine(_a.Temp.Dir, "history"), Path.Combine(_a.Temp.Dir, "trash"), _a.Identity.PeerId);
+        await restarted.StartAsync();
+        await restarted.ReconcileWithPeerAsync(_b.Identity.PeerId, _b.Endpoint);
+
+        Assert.Null(Read(_b, "old.txt"));
+        Assert.Single(await _b.Engine!.TrashManager.ListTrashAsync());
+    }
+
+    [Fact]
+    public async Task EditsOnBothSidesWhileApartConvergeWithAConflictCopy()
     {
         Write(_a, "shared.txt", "base");
         await Until(() => Read(_b, "shared.txt") == "base", "the file on B");
@@ -98,14 +134,42 @@ public class SyncEngineTests : IAsyncLifetime
         Write(_b, "shared.txt", "from B");
         await Until(async () => (await _a.Engine!.ManifestManager.GetByPathAsync("shared.txt"))!.VersionVector.Contains(":2")
             && (await _b.Engine!.ManifestManager.GetByPathAsync("shared.txt"))!.VersionVector.Contains(_b.Identity.PeerId), "both edits indexed");
+        _connected = true;
 
         await _a.Engine!.ReconcileWithPeerAsync(_b.Identity.PeerId, _b.Endpoint);
 
-        Assert.Equal("from A", Read(_a, "shared.txt"));
-        var copy = Assert.Single(Directory.GetFiles(_a.SyncRoot, "shared (conflict - *).txt"));
-        Assert.Equal("from B", File.ReadAllText(copy));
+        // The greater peer id's edit stays at the path on both, the other is the copy on both.
+        var aStays = string.CompareOrdinal(_a.Identity.PeerId, _b.Identity.PeerId) > 0;
+        var (kept, copied) = aStays ? ("from A", "from B") : ("from B", "from A");
+        foreach (var node in new[] { _a, _b })
+        {
+            await Until(() => Read(node, "shared.txt") == kept
+                && Directory.GetFiles(node.SyncRoot, "shared (conflict - *).txt").Length == 1, "the result on both");
+            Assert.Equal(copied, File.ReadAllText(Directory.GetFiles(node.SyncRoot, "shared (conflict - *).txt")[0]));
+        }
+        var entries = new[] { _a, _b }.Select(n => n.Engine!.ManifestManager.GetByPathAsync("shared.txt").Result!).ToList();
+        Assert.Equal(entries[0].Sha256Hash, entries[1].Sha256Hash);
+        Assert.Equal(Versions(entries[0].VersionVector), Versions(entries[1].VersionVector));
         var conflict = Assert.Single(await _a.Engine.ConflictManager.GetUnresolvedAsync());
         Assert.Equal(("shared.txt", _b.Identity.PeerId), (conflict.FilePath, conflict.RemotePeerId));
+    }
+
+    private static SortedDictionary<string, long> Versions(string vector) =>
+        new(JsonSerializer.Deserialize<Dictionary<string, long>>(vector)!);
+
+    [Fact]
+    public async Task DeletedSyncFolderDeletesNothingOnThePeerAndComesBack()
+    {
+        Write(_a, "docs/kept.txt", "safe");
+        await Until(() => Read(_b, "docs/kept.txt") == "safe", "the file on B");
+
+        Directory.Delete(_a.SyncRoot, recursive: true);
+
+        await Until(() => Read(_a, "docs/kept.txt") == "safe", "the file back on A");
+        Write(_a, "after.txt", "watched");
+        await Until(() => Read(_b, "after.txt") == "watched", "a new file from the recreated folder on B");
+        Assert.Equal("safe", Read(_b, "docs/kept.txt"));
+        Assert.Empty(await _b.Engine!.TrashManager.ListTrashAsync());
     }
 
     [Fact]
