@@ -12,7 +12,7 @@ public class SignalRBootstrapService : IBootstrapService, IAsyncDisposable
 {
     private readonly string _hubUrl;
     private readonly string _peerId;
-    private readonly string _serializedCandidates;
+    private string _serializedCandidates;
     private readonly Func<Task<string>> _tokenProvider;
     private HubConnection? _connection;
 
@@ -160,10 +160,11 @@ public class SignalRBootstrapService : IBootstrapService, IAsyncDisposable
 
     public async Task UpdateCandidatesAsync(IReadOnlyList<ConnectivityCandidate> candidates, CancellationToken ct = default)
     {
+        // Kept, so that re-announces send these rather than the candidates of startup.
+        _serializedCandidates = CandidateSerializer.Serialize(candidates);
         if (_connection?.State == HubConnectionState.Connected)
         {
-            var serialized = CandidateSerializer.Serialize(candidates);
-            await _connection.InvokeAsync("UpdateEndpoint", _peerId, serialized, ct);
+            await _connection.InvokeAsync("UpdateEndpoint", _peerId, _serializedCandidates, ct);
         }
     }
 
@@ -213,8 +214,8 @@ public class SignalRBootstrapService : IBootstrapService, IAsyncDisposable
 
             try
             {
-                // Always sends the candidates captured at construction, so addresses passed to
-                // UpdateCandidatesAsync are not what a re-announce sends.
+                // Sends the latest candidates: those of construction, or the last passed to
+                // UpdateCandidatesAsync.
                 await _connection.InvokeAsync("Announce", _peerId, _serializedCandidates);
                 Log?.Invoke($"[Bootstrap] Announce succeeded (attempt {attempt})");
                 return; // success

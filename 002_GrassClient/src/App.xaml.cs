@@ -794,6 +794,8 @@ public partial class App : Application
                 // detection runs in the background after bootstrap.
                 var updatedCandidates = await GatherCandidatesAsync(AppServices.GrpcPort);
                 await AppServices.Bootstrap.UpdateCandidatesAsync(updatedCandidates);
+                AppServices.LocalCandidatesJson = CandidateSerializer.Serialize(updatedCandidates);
+                AppServices.PeerConnection?.LocalExternalIp = AppServices.ExternalIp;
                 Log($"[NAT] Re-advertised {updatedCandidates.Count} candidates with NAT type {natType}");
 
                 // Update marketplace registration with new NAT type

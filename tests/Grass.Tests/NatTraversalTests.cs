@@ -93,18 +93,22 @@ public class NatTraversalTests
     }
 
     [Fact]
-    public async Task HolePunchReachesAListenerAndReportsAClosedPort()
+    public async Task HolePunchFromTheHostsPortReachesAPeerAndReportsAClosedPort()
     {
+        await using var a = await PeerNode.StartAsync();
+        await using var b = await PeerNode.StartAsync();
+        var log = new List<string>();
+
+        // As PunchAndSignalAsync does, from the port A's host listens on; B's ping then reaches A.
+        var (synSent, socket) = await TcpHolePuncher.PunchAsync(a.Host.BoundPort, "127.0.0.1", b.Host.BoundPort, 2000, log.Add);
+        Assert.True(synSent);
+        Assert.True(socket!.Connected);
+        Assert.True(await b.Transport.PingAsync(a.PinnedEndpoint, b.Identity.PeerId, default));
+        socket.Dispose();
+
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        var log = new List<string>();
-
-        var (synSent, socket) = await TcpHolePuncher.PunchAsync(0, "127.0.0.1", port, 2000, log.Add);
-        Assert.True(synSent);
-        Assert.True(socket!.Connected);
-        socket.Dispose();
-
         listener.Stop();
         var (closedSyn, closedSocket) = await TcpHolePuncher.PunchAsync(0, "127.0.0.1", port, 2000, log.Add);
         Assert.True(closedSyn);

@@ -40,7 +40,8 @@ public sealed class PeerNode : IAsyncDisposable
     public string Endpoint => $"127.0.0.1:{Host.BoundPort}";
     public string PinnedEndpoint => $"{Identity.PeerId}@{Endpoint}";
 
-    public static async Task<PeerNode> StartAsync(long offeredBytes = 1 << 30, bool withEngine = false)
+    /// <param name="offeredBytes">The saved capacity; null for none saved.</param>
+    public static async Task<PeerNode> StartAsync(long? offeredBytes = 1 << 30, bool withEngine = false)
     {
         var node = new PeerNode();
         node.Identity = await new KeyManager(Path.Combine(node.Temp.Dir, "keys"), new TaggedProtector()).GenerateKeysAsync();
@@ -74,7 +75,7 @@ public sealed class PeerNode : IAsyncDisposable
                 node.Calls.Enqueue($"confirm {hash} {index} {size}");
                 return Task.CompletedTask;
             });
-        node.Host.SyncService.OfferedCapacityBytes = offeredBytes;
+        if (offeredBytes != null) node.Host.SyncService.OfferedCapacityBytes = offeredBytes.Value;
         await node.Host.StartAsync();
         return node;
     }

@@ -16,7 +16,7 @@ public class TransportTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        _a = await PeerNode.StartAsync();
+        _a = await PeerNode.StartAsync(offeredBytes: null);
         _b = await PeerNode.StartAsync(offeredBytes: 100);
     }
 
@@ -44,9 +44,9 @@ public class TransportTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task PingCarriesCandidatesToTheHandler()
+    public async Task PingCarriesCandidatesAndTheProvenIdToTheHandler()
     {
-        Assert.True(await _a.Transport.PingAsync(_b.PinnedEndpoint, _a.Identity.PeerId, "[cands]", default));
+        Assert.True(await _a.Transport.PingAsync(_b.PinnedEndpoint, _b.Identity.PeerId, "[cands]", default));
         Assert.True(await _a.Transport.PingAsync(_b.Endpoint, _a.Identity.PeerId, default));
 
         Assert.Equal([$"ping {_a.Identity.PeerId} [cands]", $"ping {_a.Identity.PeerId} "], _b.Calls);
@@ -69,6 +69,7 @@ public class TransportTests : IAsyncLifetime
     [Fact]
     public async Task ShardsAreStoredWithinTheOfferAndRetrievedAndDeleted()
     {
+        Assert.True(await _b.Transport.StoreShardAsync(_a.PinnedEndpoint, "never-saved", 0, 16, new byte[60], default));
         Assert.True(await _a.Transport.StoreShardAsync(_b.PinnedEndpoint, "h", 1, 16, new byte[60], default));
         Assert.False(await _a.Transport.StoreShardAsync(_b.PinnedEndpoint, "h", 2, 16, new byte[60], default));
         Assert.True(await _a.Transport.StoreShardAsync(_b.PinnedEndpoint, "h", 1, 16, new byte[90], default));

@@ -20,6 +20,7 @@ public static class TcpHolePuncher
         {
             // Address reuse lets this socket share the port the gRPC server listens on.
             socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            SharePort(socket);
             socket.Bind(new IPEndPoint(IPAddress.Any, localPort));
             using var timeout = new CancellationTokenSource(timeoutMs);
             await socket.ConnectAsync(remoteHost, remotePort, timeout.Token);
@@ -44,5 +45,16 @@ public static class TcpHolePuncher
             socket.Dispose();
             return (false, null);
         }
+    }
+
+    /// <summary>
+    /// Linux lets two sockets bind one port only when both set SO_REUSEPORT, so the gRPC listener
+    /// sets it too; elsewhere SO_REUSEADDR on the puncher's socket is enough.
+    /// </summary>
+    public static void SharePort(Socket socket)
+    {
+        const int SolSocket = 1, SoReusePort = 15;
+        if (OperatingSystem.IsLinux())
+            socket.SetRawSocketOption(SolSocket, SoReusePort, BitConverter.GetBytes(1));
     }
 }

@@ -1,6 +1,8 @@
 using System.Net;
+using System.Net.Sockets;
 using Grass.Core.Backup;
 using Grass.Core.Models;
+using Grass.Core.Net;
 using Grass.Data;
 using Grass.Data.Managers;
 using Grass.Transport.Security;
@@ -69,6 +71,14 @@ public class GrpcServerHost
             o.MaxSendMessageSize = null;
         });
         builder.Services.AddSingleton(SyncService);
+        // The hole puncher connects out from this same port.
+        builder.WebHost.UseSockets(sockets => sockets.CreateBoundListenSocket = endpoint =>
+        {
+            var socket = new Socket(endpoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+            TcpHolePuncher.SharePort(socket);
+            socket.Bind(endpoint);
+            return socket;
+        });
         builder.WebHost.ConfigureKestrel(kestrel =>
         {
             kestrel.Limits.MaxRequestBodySize = null;

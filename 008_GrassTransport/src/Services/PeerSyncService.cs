@@ -25,8 +25,11 @@ public class PeerSyncService : GrassPeer.GrassPeerBase
     private readonly Action<string, string?>? _handlePing;
     private readonly Func<string, int, long, Task>? _confirmStorage;
 
-    /// <summary>Bytes this node holds for other users at most; 0 switches storage off.</summary>
-    public long OfferedCapacityBytes { get; set; }
+    /// <summary>
+    /// Bytes this node holds for other users at most; 0 switches storage off. Until a capacity is
+    /// saved, the 100 GB that the Storage and Payments pages show as the default.
+    /// </summary>
+    public long OfferedCapacityBytes { get; set; } = 100L * 1024 * 1024 * 1024;
 
     public Action<string>? Log { get; set; }
 
@@ -68,8 +71,9 @@ public class PeerSyncService : GrassPeer.GrassPeerBase
 
     public override async Task<Ack> Ping(PingRequest request, ServerCallContext context)
     {
-        await AuthorizeAsync(context);
-        _handlePing?.Invoke(request.PeerId, request.HasCandidatesJson ? request.CandidatesJson : null);
+        // The id the certificate proves, not the one the request claims, which anyone can write.
+        var peerId = await AuthorizeAsync(context);
+        _handlePing?.Invoke(peerId, request.HasCandidatesJson ? request.CandidatesJson : null);
         return new Ack { Ok = true };
     }
 
