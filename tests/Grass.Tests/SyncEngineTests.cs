@@ -119,8 +119,9 @@ public class SyncEngineTests : IAsyncLifetime
         await restarted.StartAsync();
         await restarted.ReconcileWithPeerAsync(_b.Identity.PeerId, _b.Endpoint);
 
+        // B applies the delete notice after answering it.
+        await Until(async () => (await _b.Engine!.TrashManager.ListTrashAsync()).Count == 1, "the file in B's trash");
         Assert.Null(Read(_b, "old.txt"));
-        Assert.Single(await _b.Engine!.TrashManager.ListTrashAsync());
     }
 
     [Fact]
