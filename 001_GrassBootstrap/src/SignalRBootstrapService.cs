@@ -16,6 +16,9 @@ public class SignalRBootstrapService : IBootstrapService, IAsyncDisposable
     private readonly Func<Task<string>> _tokenProvider;
     private HubConnection? _connection;
 
+    /// <summary>The share groups joined, which a new connection after a reconnect joins again.</summary>
+    private readonly HashSet<string> _shareGroups = [];
+
     public event Action<string, string>? PeerDiscovered;
     public event Action<string>? PeerDisconnected;
     public event Action<string>? SyncRequested;
@@ -144,6 +147,7 @@ public class SignalRBootstrapService : IBootstrapService, IAsyncDisposable
     {
         // Hub calls made while not connected are dropped silently rather than queued or thrown,
         // here and in the methods below.
+        lock (_shareGroups) _shareGroups.Add(shareId);
         if (_connection?.State == HubConnectionState.Connected)
         {
             await _connection.InvokeAsync("JoinShareGroup", shareId, ct);
@@ -152,6 +156,7 @@ public class SignalRBootstrapService : IBootstrapService, IAsyncDisposable
 
     public async Task LeaveShareGroupAsync(string shareId, CancellationToken ct = default)
     {
+        lock (_shareGroups) _shareGroups.Remove(shareId);
         if (_connection?.State == HubConnectionState.Connected)
         {
             await _connection.InvokeAsync("LeaveShareGroup", shareId, ct);
@@ -218,6 +223,7 @@ public class SignalRBootstrapService : IBootstrapService, IAsyncDisposable
                 // UpdateCandidatesAsync.
                 await _connection.InvokeAsync("Announce", _peerId, _serializedCandidates);
                 Log?.Invoke($"[Bootstrap] Announce succeeded (attempt {attempt})");
+                await RejoinShareGroupsAsync();
                 return; // success
             }
             catch (Exception ex)
@@ -228,6 +234,18 @@ public class SignalRBootstrapService : IBootstrapService, IAsyncDisposable
             }
         }
         Log?.Invoke("[Bootstrap] Announce FAILED after 5 attempts — will retry on reconnect");
+    }
+
+    /// <summary>A connection starts with no groups, so each announce joins the known ones again.</summary>
+    private async Task RejoinShareGroupsAsync()
+    {
+        List<string> groups;
+        lock (_shareGroups) groups = [.. _shareGroups];
+        foreach (var shareId in groups)
+        {
+            try { await _connection!.InvokeAsync("JoinShareGroup", shareId); }
+            catch (Exception ex) { Log?.Invoke($"[Bootstrap] Rejoining share group {shareId} failed: {ex.Message}"); }
+        }
     }
 
     public async ValueTask DisposeAsync()

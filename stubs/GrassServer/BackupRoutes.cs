@@ -30,6 +30,9 @@ public static class BackupRoutes
                 map.RelativePath = r.RelativePath;
                 map.Version = r.Version;
                 map.UpdatedAt = DateTime.UtcNow;
+                // A re-backup places the file anew: its earlier placements go stale, for the
+                // client's cleanup to delete.
+                map.Entries.ForEach(e => e.IsStale = true);
                 map.Entries.RemoveAll(e => r.Entries.Any(n => n.ShardIndex == e.ShardIndex && n.PeerId == e.PeerId));
                 map.Entries.AddRange(r.Entries.Select(e => new ShardMapEntryDto { ShardIndex = e.ShardIndex, PeerId = e.PeerId, ShardSize = e.ShardSize, ShardHash = e.ShardHash }));
             }

@@ -50,12 +50,20 @@ public class PeerHub(ServerState state) : Hub
 
     public Task NotifyReadyForConnect(string targetPeerId, string externalEndpoint) => ForwardAsync(targetPeerId, "ReadyForConnect", externalEndpoint);
 
+    /// <summary>
+    /// Told are the peers that knew of this one, and the devices of each user whose shards it
+    /// holds, so that they repair them.
+    /// </summary>
     public override async Task OnDisconnectedAsync(Exception? exception)
     {
         HubPeer? me;
         lock (state.Lock)
-            if (state.HubPeers.Remove(Context.ConnectionId, out me))
+            if (state.HubPeers.Remove(Context.ConnectionId, out me) && me.PeerId != null)
+            {
+                var owners = state.FileMaps.Where(m => m.Map.Entries.Any(e => e.PeerId == me.PeerId)).Select(m => m.UserId).ToHashSet();
+                me.SeenBy.UnionWith(state.HubPeers.Values.Where(p => owners.Contains(p.UserId)).Select(p => p.ConnectionId));
                 me.SeenBy.IntersectWith(state.HubPeers.Keys);
+            }
         if (me?.PeerId != null && me.SeenBy.Count > 0)
             await Clients.Clients(me.SeenBy.ToList()).SendAsync("PeerDisconnected", me.PeerId);
     }
@@ -70,7 +78,7 @@ public class PeerHub(ServerState state) : Hub
             me.PeerId = peerId;
             me.CandidatesJson = candidatesJson;
             related = state.HubPeers.Values
-                .Where(p => p != me && p.PeerId != null && p.PeerId != peerId && (p.UserId == me.UserId || p.Groups.Overlaps(me.Groups)))
+                .Where(p => p != me && p.PeerId != null && p.PeerId != peerId && Related(p, me))
                 .ToList();
             foreach (var other in related)
             {
@@ -85,14 +93,18 @@ public class PeerHub(ServerState state) : Hub
         }
     }
 
-    /// <summary>Passes a message to the connection of the target peer, naming the sender.</summary>
+    /// <summary>The same user's devices, or devices of users in one share group.</summary>
+    private static bool Related(HubPeer a, HubPeer b) => a.UserId == b.UserId || a.Groups.Overlaps(b.Groups);
+
+    /// <summary>Passes a message to the connection of a related target peer, naming the sender.</summary>
     private async Task ForwardAsync(string targetPeerId, string method, params object[] extra)
     {
         string? sender, target;
         lock (state.Lock)
         {
-            sender = state.HubPeers[Context.ConnectionId].PeerId;
-            target = state.HubPeers.Values.FirstOrDefault(p => p.PeerId == targetPeerId)?.ConnectionId;
+            var me = state.HubPeers[Context.ConnectionId];
+            sender = me.PeerId;
+            target = state.HubPeers.Values.FirstOrDefault(p => p.PeerId == targetPeerId && Related(p, me))?.ConnectionId;
         }
         if (sender != null && target != null)
             await Clients.Client(target).SendCoreAsync(method, [sender, .. extra]);

@@ -82,6 +82,9 @@ public static class SharingRoutes
                 && (recipient ? x.Recipient == c.Caller() && x.Status == "pending" : x.Owner == c.Caller() && x.Status != "revoked"));
             if (share == null) return Error(404, "No such share for you");
             share.Status = status;
+            // A declined or revoked share no longer relates the two sides' peers.
+            if (status != "accepted")
+                foreach (var peer in s.HubPeers.Values) peer.Groups.Remove(share.Id);
             return Results.Ok();
         }
     }

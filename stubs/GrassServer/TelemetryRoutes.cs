@@ -57,7 +57,8 @@ public static class TelemetryRoutes
 
         app.MapGet("/api/updates/check", (string current, ServerState s) =>
         {
-            var newest = Releases(s).MaxBy(r => r.Version);
+            // No release at all is "no update", as for an older one.
+            var newest = Releases(s).OrderByDescending(r => r.Version).FirstOrDefault();
             var available = newest.Path != null && Version.TryParse(current, out var running) && newest.Version > running;
             return Results.Ok(new UpdateCheckResponse { UpdateAvailable = available, LatestVersion = newest.Version?.ToString() });
         });

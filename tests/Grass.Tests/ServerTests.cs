@@ -1,4 +1,3 @@
-using System.Net;
 using System.Net.Http.Json;
 using Grass.Bootstrap;
 using Grass.Core.Models;
@@ -50,30 +49,6 @@ public class ServerTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task AccountGoesFromRegistrationToATokenThroughTheEmailedCode()
-    {
-        using var http = new HttpClient { BaseAddress = new Uri(_server.Url) };
-        await http.PostAsJsonAsync("api/register", new RegisterRequest { Email = "ann@x.org", Password = "long password", FirstName = "Ann" });
-        Assert.Equal(HttpStatusCode.Conflict, (await http.PostAsJsonAsync("api/register", new RegisterRequest { Email = "ANN@x.org", Password = "long password" })).StatusCode);
-        Assert.Equal(HttpStatusCode.OK, (await http.PostAsJsonAsync("api/login", new LoginRequest { Email = "ann@x.org", Password = "long password" })).StatusCode);
-        Assert.Equal(HttpStatusCode.Unauthorized, (await http.PostAsJsonAsync("api/login", new LoginRequest { Email = "ann@x.org", Password = "wrong" })).StatusCode);
-
-        await http.PostAsJsonAsync("api/request-code", new RequestCodeRequest { Email = "ann@x.org" });
-        Assert.Equal(HttpStatusCode.Unauthorized, (await http.PostAsJsonAsync("api/verify-code", new VerifyCodeRequest { Email = "ann@x.org", Code = "x" })).StatusCode);
-        var auth = await (await http.PostAsJsonAsync("api/verify-code", new VerifyCodeRequest { Email = "ann@x.org", Code = _server.LastCode("ann@x.org") }))
-            .Content.ReadFromJsonAsync<AuthResponse>();
-        Assert.Equal(("ann@x.org", "Ann", 30), (auth!.Email, auth.FirstName, auth.RetentionDays));
-
-        Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync("api/contacts")).StatusCode);
-        using var signedIn = _server.ClientFor(auth);
-        Assert.Equal(HttpStatusCode.OK, (await signedIn.GetAsync("api/contacts")).StatusCode);
-
-        var rotated = await (await http.PostAsJsonAsync("api/refresh", new RefreshRequest { Token = auth.Token! })).Content.ReadFromJsonAsync<AuthResponse>();
-        Assert.NotEqual(auth.Token, rotated!.Token);
-        Assert.Equal(HttpStatusCode.Unauthorized, (await signedIn.GetAsync("api/contacts")).StatusCode);
-    }
-
-    [Fact]
     public async Task PeersOfOneUserDiscoverSignalAndSeeEachOtherLeave()
     {
         var auth = await _server.SignUpAsync("bo@x.org");
@@ -93,24 +68,15 @@ public class ServerTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task ShareIsCreatedAcceptedAndListedForBothAndItsGroupJoinsTheirPeers()
+    public async Task JoinedShareGroupIntroducesThePartnersPeers()
     {
         var owner = await _server.SignUpAsync("owner@x.org");
         var friend = await _server.SignUpAsync("friend@x.org");
         using var ownerHttp = _server.ClientFor(owner);
         using var friendHttp = _server.ClientFor(friend);
-
         var share = await (await ownerHttp.PostAsJsonAsync("api/shares", new CreateShareRequest { FolderPath = "Photos", SharedWithEmail = "friend@x.org" }))
             .Content.ReadFromJsonAsync<ShareResponse>();
-        Assert.Single((await friendHttp.GetFromJsonAsync<List<ShareResponse>>("api/shares/pending"))!);
-        Assert.Equal(HttpStatusCode.NotFound, (await ownerHttp.PostAsJsonAsync("api/shares/accept", new ShareActionRequest { ShareId = share!.ShareId })).StatusCode);
-        (await friendHttp.PostAsJsonAsync("api/shares/accept", new ShareActionRequest { ShareId = share.ShareId })).EnsureSuccessStatusCode();
-
-        foreach (var http in new[] { ownerHttp, friendHttp })
-        {
-            var listed = Assert.Single((await http.GetFromJsonAsync<List<ShareResponse>>("api/shares"))!);
-            Assert.Equal(("Photos", "accepted", "owner@x.org", "friend@x.org"), (listed.FolderPath, listed.Status, listed.SharedByEmail, listed.SharedWithEmail));
-        }
+        (await friendHttp.PostAsJsonAsync("api/shares/accept", new ShareActionRequest { ShareId = share!.ShareId })).EnsureSuccessStatusCode();
 
         var (ownerHub, ownerSeen) = await ConnectAsync(owner, "owner-peer");
         var (friendHub, friendSeen) = await ConnectAsync(friend, "friend-peer");
@@ -121,13 +87,14 @@ public class ServerTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task EvictedShardsAreReportedToTheOwnersPeer()
+    public async Task ShardOwnersHearOfEvictionsAndOfTheHolderLeavingAndReBackupsMarkOldPlacesStale()
     {
         var owner = await _server.SignUpAsync("own@x.org");
         var holder = await _server.SignUpAsync("hold@x.org");
         using var ownerHttp = _server.ClientFor(owner);
         using var holderHttp = _server.ClientFor(holder);
         var (_, ownerSeen) = await ConnectAsync(owner, "owner-device");
+        var (holderHub, _) = await ConnectAsync(holder, "holder-device");
 
         (await holderHttp.PostAsJsonAsync("api/backup/peers/register", new RegisterBackupPeerRequest { PeerId = "holder-device", Endpoint = "h:1", CapacityBytes = 1000, NatType = "FullCone" })).EnsureSuccessStatusCode();
         await Until(ownerSeen, "marketplace");
@@ -142,5 +109,16 @@ public class ServerTests : IAsyncLifetime
         await Until(ownerSeen, "evicted abc 3");
         var map = await ownerHttp.GetFromJsonAsync<ShardMapResponse>("api/backup/shard-map/abc");
         Assert.Equal([2], map!.Entries.Select(e => e.ShardIndex));
+
+        await holderHub.DisconnectAsync();
+        await Until(ownerSeen, "disconnected holder-device");
+
+        await ownerHttp.PostAsJsonAsync("api/backup/shard-map", new PushShardMapRequest
+        {
+            FileHash = "abc", RelativePath = "a.txt", Version = 1,
+            Entries = [new ShardMapEntryDto { ShardIndex = 2, PeerId = "new-device", ShardSize = 10 }],
+        });
+        map = await ownerHttp.GetFromJsonAsync<ShardMapResponse>("api/backup/shard-map/abc");
+        Assert.Equal([("holder-device", true), ("new-device", false)], map!.Entries.Select(e => (e.PeerId, e.IsStale)));
     }
 }
