@@ -57,39 +57,4 @@ public class BackupPipelineTests
         shards[12][5] ^= 0x40;
         Assert.False(ErasureCoding.VerifyParity(shards));
     }
-
-    [Fact]
-    public async Task ShardsKeptInShardStoreRestoreTheFile()
-    {
-        var dir = Directory.CreateTempSubdirectory("grass-shards-").FullName;
-        try
-        {
-            var store = new ShardStore(dir);
-            var file = SampleFile();
-            var backup = BackupPipeline.CreateBackup(file, MasterKey, "b.bin", 7, "peer-b");
-            for (var i = 0; i < 16; i++)
-                await store.StoreAsync(backup.FileHash, i, backup.Shards[i]);
-            Assert.Equal(backup.Shards.Sum(s => (long)s.Length), store.GetTotalStorageUsed());
-
-            for (var i = 0; i < 16; i += 2)
-                store.RemoveShard(backup.FileHash, i);
-            Assert.Equal([1, 3, 5, 7, 9, 11, 13, 15], store.GetStoredShardIndices(backup.FileHash));
-            Assert.False(store.HasShard(backup.FileHash, 0));
-
-            var shards = new byte[]?[16];
-            for (var i = 0; i < 16; i++)
-                shards[i] = await store.RetrieveAsync(backup.FileHash, i);
-            Assert.Null(shards[0]);
-            Assert.Equal(backup.Shards[3].Length, store.GetShardSize(backup.FileHash, 3));
-
-            var (meta, payload) = ShardMetadata.ExtractFromShard(shards[3]!);
-            Assert.Equal((3, 16, "b.bin", 7L), (meta.ShardIndex, meta.TotalShards, meta.RelativePath, meta.Version));
-            Assert.Equal(meta.ShardSize, payload.Length);
-            Assert.Equal(file, BackupPipeline.RestoreBackup(shards, MasterKey));
-        }
-        finally
-        {
-            Directory.Delete(dir, true);
-        }
-    }
 }

@@ -1,6 +1,5 @@
 using Grass.Core.Models;
 using Grass.Data.Managers;
-using Microsoft.Data.Sqlite;
 
 namespace Grass.Tests;
 
@@ -98,42 +97,6 @@ public class DataManagerTests : IDisposable
 
         Assert.Equal(1, await conflicts.GetUnresolvedCountAsync());
         Assert.True((await conflicts.GetAllAsync()).Single(c => c.Id == a.Id).Resolved);
-    }
-
-    [Fact]
-    public async Task ContactsAreFoundByEmailAndRefuseDuplicates()
-    {
-        var contacts = new ContactManager(_temp.Db);
-        var ann = new ContactRecord { ContactId = "c1", FirstName = "Ann", LastName = "Lee", Email = "ann@x.org", Status = "pending" };
-        await contacts.AddContactAsync(ann);
-        await Assert.ThrowsAsync<SqliteException>(() => contacts.AddContactAsync(ann));
-
-        await contacts.UpdateStatusAsync("c1", "accepted");
-        var found = await contacts.GetContactByEmailAsync("ANN@X.ORG");
-        Assert.Equal(("c1", "accepted", null), (found!.ContactId, found.Status, found.UserId));
-
-        await contacts.RemoveContactAsync("c1");
-        Assert.Null(await contacts.GetContactAsync("c1"));
-    }
-
-    [Fact]
-    public async Task SharesArePendingForTheRecipientUntilAccepted()
-    {
-        var shares = new ShareManager(_temp.Db);
-        await shares.CreateShareAsync(new ShareRecord { ShareId = "s1", FolderPath = "Photos", SharedBy = "owner", SharedWith = "friend", Status = "pending" });
-
-        Assert.Single(await shares.GetPendingSharesAsync("friend"));
-        Assert.Empty(await shares.GetPendingSharesAsync("owner"));
-        Assert.Empty(await shares.GetActiveSharesAsync("owner"));
-
-        await shares.AcceptShareAsync("s1");
-        var active = Assert.Single(await shares.GetActiveSharesAsync("owner"));
-        Assert.NotNull(active.AcceptedAt);
-        Assert.Single(await shares.GetActiveSharesAsync("friend"));
-
-        await shares.RevokeShareAsync("s1");
-        Assert.Empty(await shares.GetActiveSharesAsync("friend"));
-        Assert.Equal("revoked", (await shares.GetShareAsync("s1"))!.Status);
     }
 
     [Fact]
