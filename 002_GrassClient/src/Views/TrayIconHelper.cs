@@ -5,7 +5,19 @@ namespace Grass.Client.Views;
 /// <summary>Draws the tray icon in code, a dot whose colour tells the sync state.</summary>
 public static class TrayIconHelper
 {
+    /// <summary>An icon handle is never freed, so each colour's icon is made once and reused.</summary>
+    private static readonly Dictionary<string, Icon> Icons = [];
+
     public static Icon CreateTrayIcon(string color)
+    {
+        lock (Icons)
+        {
+            if (Icons.TryGetValue(color, out var made)) return made;
+            return Icons[color] = DrawIcon(color);
+        }
+    }
+
+    private static Icon DrawIcon(string color)
     {
         var fill = color switch
         {

@@ -146,9 +146,9 @@ public partial class SharingPage : Page
     private async void CreateShare_Click(object sender, RoutedEventArgs e)
     {
         var folder = FolderInput.Text.Trim();
-        // Because of SelectedValuePath, this is the chosen contact's Email. It is null when
-        // nothing is selected, and typed text is never used.
-        var email = ShareEmailInput.SelectedValue as string;
+        // Because of SelectedValuePath, this is the chosen contact's Email. When nothing is
+        // selected, the typed address is used.
+        var email = ShareEmailInput.SelectedValue as string ?? ShareEmailInput.Text.Trim();
 
         if (string.IsNullOrWhiteSpace(folder) || string.IsNullOrWhiteSpace(email))
             return;
@@ -164,7 +164,10 @@ public partial class SharingPage : Page
         {
             FolderInput.Text = "";
             ShareEmailInput.SelectedIndex = -1;
+            ShareEmailInput.Text = "";
             ShowStatus("Share invitation sent", false);
+            // The recipient becomes a contact, so that the list offers them next time.
+            await AppServices.Api.AddContactAsync(email);
             // Reloading makes the new invitation show under Sent invitations.
             await LoadSharesAsync();
         }
@@ -184,6 +187,7 @@ public partial class SharingPage : Page
         var result = await AppServices.Api.AcceptShareAsync(id);
         if (result.Success)
         {
+            await UpdateShareGroupAsync(id, join: true);
             ShowStatus("Share accepted", false);
             await LoadSharesAsync();
         }
@@ -200,6 +204,7 @@ public partial class SharingPage : Page
         var result = await AppServices.Api.DeclineShareAsync(id);
         if (result.Success)
         {
+            await UpdateShareGroupAsync(id, join: false);
             ShowStatus("Share declined", false);
             await LoadSharesAsync();
         }
@@ -216,12 +221,31 @@ public partial class SharingPage : Page
         var result = await AppServices.Api.RevokeShareAsync(id);
         if (result.Success)
         {
+            await UpdateShareGroupAsync(id, join: false);
             ShowStatus("Share revoked", false);
             await LoadSharesAsync();
         }
         else
         {
             ShowStatus(result.ErrorMessage ?? "Failed to revoke share", isError: true);
+        }
+    }
+
+    /// <summary>
+    /// Joins or leaves the share's hub group at once, as App joins accepted shares at startup, so
+    /// that the partners' peers meet or part without a restart.
+    /// </summary>
+    private static async Task UpdateShareGroupAsync(string shareId, bool join)
+    {
+        if (AppServices.Bootstrap == null) return;
+        try
+        {
+            if (join) await AppServices.Bootstrap.JoinShareGroupAsync(shareId);
+            else await AppServices.Bootstrap.LeaveShareGroupAsync(shareId);
+        }
+        catch (Exception ex)
+        {
+            App.Log($"[Sharing] Share group {shareId} not updated: {ex.Message}");
         }
     }
 
