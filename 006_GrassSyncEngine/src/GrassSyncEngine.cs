@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using Grass.Core.Interfaces;
 using Grass.Core.Models;
 using Grass.Core.Sync;
@@ -35,7 +36,7 @@ public sealed class GrassSyncEngine : IDisposable
     private Func<byte[], string, long, CancellationToken, Task>? _backupFileAsync;
 
     /// <summary>Files that indexing found new or changed, until they are backed up.</summary>
-    private List<ManifestEntry> _indexedChanges = [];
+    private readonly ConcurrentQueue<ManifestEntry> _indexedChanges = new();
 
     /// <summary>
     /// The peers reconciled with. The connected peers include backup hosts of other users, which
@@ -187,7 +188,7 @@ public sealed class GrassSyncEngine : IDisposable
             if (IsExcluded(path) || IsOutsideRoot(path)) return;
             if (deleted)
             {
-                    await ApplyAsync(new LockedFileRetryItem
+                await ApplyAsync(new LockedFileRetryItem
                 {
                     FilePath = path,
                     Operation = LockedFileOperation.Delete,
@@ -236,7 +237,7 @@ public sealed class GrassSyncEngine : IDisposable
             present.Add(path);
             // New or changed while the engine was not running: backed up like a live change.
             var entry = await RecordLocalContentAsync(path);
-            if (entry != null) lock (_syncPeers) _indexedChanges.Add(entry);
+            if (entry != null) _indexedChanges.Enqueue(entry);
         }
         // A file deleted while the engine was not running gets a tombstone with a bumped version,
         // as a live delete does, so the next reconcile deletes it on the peers too.
@@ -248,9 +249,7 @@ public sealed class GrassSyncEngine : IDisposable
 
     private async Task BackupIndexedChangesAsync()
     {
-        List<ManifestEntry> entries;
-        lock (_syncPeers) (entries, _indexedChanges) = (_indexedChanges, []);
-        foreach (var entry in entries)
+        while (_indexedChanges.TryDequeue(out var entry))
             await BackupAsync(entry);
     }
 
@@ -348,9 +347,11 @@ public sealed class GrassSyncEngine : IDisposable
         await _manifestLock.WaitAsync();
         try
         {
-            // The path is a file, or a folder whose files all went with it.
+            // The path is a file, or a folder whose files all went with it. A tombstone stays as
+            // it is: its delete was already made or applied.
             var deleted = (await ManifestManager.GetAllAsync())
-                .Where(m => IsSameOrUnder(m.FilePath, path) && !File.Exists(FullPath(m.FilePath)))
+                .Where(m => m.Sha256Hash != DeletedHash && IsSameOrUnder(m.FilePath, path))
+                .Where(m => !File.Exists(FullPath(m.FilePath)))
                 .ToList();
             // Our bump makes the delete newer than the version each peer has.
             foreach (var entry in deleted)
