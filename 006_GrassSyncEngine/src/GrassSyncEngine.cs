@@ -147,13 +147,7 @@ public sealed class GrassSyncEngine : IDisposable
             if (order == VersionVector.Order.Newer)
                 await SendCurrentStateAsync(target, path);
             else if (remote.Sha256Hash == DeletedHash)
-                await ApplyAsync(new LockedFileRetryItem
-                {
-                    FilePath = path,
-                    Operation = LockedFileOperation.Delete,
-                    PeerId = peerId,
-                    VersionVector = remote.VersionVector,
-                });
+                await ApplyRemoteDeleteAsync(path, peerId, remote.VersionVector);
             else
                 await FetchAsync(target, path, remote.Sha256Hash, peerId, remote.VersionVector,
                     new FileMetadataInfo { LastWriteTimeUtc = remote.LastModifiedUtc });
@@ -188,13 +182,7 @@ public sealed class GrassSyncEngine : IDisposable
             if (IsExcluded(path) || IsOutsideRoot(path)) return;
             if (deleted)
             {
-                await ApplyAsync(new LockedFileRetryItem
-                {
-                    FilePath = path,
-                    Operation = LockedFileOperation.Delete,
-                    PeerId = peerId,
-                    VersionVector = versionVector,
-                });
+                await ApplyRemoteDeleteAsync(path, peerId, versionVector);
                 return;
             }
             var peer = (GetConnectedPeers?.Invoke() ?? []).FirstOrDefault(p => p.PeerId == peerId);
@@ -217,14 +205,7 @@ public sealed class GrassSyncEngine : IDisposable
             File.Delete(FullPath(path) + ".grass-partial");
             return;
         }
-        await ApplyAsync(new LockedFileRetryItem
-        {
-            FilePath = path,
-            Operation = LockedFileOperation.AcceptVersion,
-            PeerId = peerId,
-            Sha256 = sha256,
-            VersionVector = versionVector,
-        }, metadata);
+        await AcceptRemoteVersionAsync(path, sha256, peerId, versionVector, metadata);
     });
 
     private async Task IndexAsync()
@@ -440,15 +421,28 @@ public sealed class GrassSyncEngine : IDisposable
         Directory.CreateDirectory(Path.GetDirectoryName(partialPath)!);
         var progress = new Progress<TransferProgress>(p => TransferProgressChanged?.Invoke(this, p));
         if (!await _transport.DownloadFileAsync(target, path, partialPath, progress, _stopping.Token)) return;
-        await ApplyAsync(new LockedFileRetryItem
+        await AcceptRemoteVersionAsync(path, sha256, peerId, versionVector, metadata);
+    }
+
+    /// <summary>Takes a peer's version, waiting beside the file, when AcceptVersionAsync decides so.</summary>
+    private Task AcceptRemoteVersionAsync(string path, string sha256, string peerId, string versionVector,
+        FileMetadataInfo? metadata) => ApplyAsync(new LockedFileRetryItem
+    {
+        FilePath = path,
+        Operation = LockedFileOperation.AcceptVersion,
+        PeerId = peerId,
+        Sha256 = sha256,
+        VersionVector = versionVector,
+    }, metadata);
+
+    private Task ApplyRemoteDeleteAsync(string path, string peerId, string versionVector) =>
+        ApplyAsync(new LockedFileRetryItem
         {
             FilePath = path,
-            Operation = LockedFileOperation.AcceptVersion,
+            Operation = LockedFileOperation.Delete,
             PeerId = peerId,
-            Sha256 = sha256,
             VersionVector = versionVector,
-        }, metadata);
-    }
+        });
 
     /// <summary>Runs a remote operation; one that meets a locked file waits in the retry queue.</summary>
     private async Task ApplyAsync(LockedFileRetryItem item, FileMetadataInfo? metadata = null, bool isRetry = false)
