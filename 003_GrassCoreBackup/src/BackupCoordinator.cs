@@ -327,9 +327,9 @@ public class BackupCoordinator
                 {
                     try
                     {
-                        // Unlike storing, retrieval passes the bare endpoint without the peer id,
-                        // and each location is tried only once.
-                        shardData = await _transport.RetrieveShardAsync(endpoint, fileHash, shardIndex, ct);
+                        // Like storing, retrieval joins the peer id so that only that peer may
+                        // answer; each location is tried only once.
+                        shardData = await _transport.RetrieveShardAsync($"{peerId}@{endpoint}", fileHash, shardIndex, ct);
                         _circuitBreakers.RecordSuccess(peerId);
                         OnTransferAttempt?.Invoke(peerId, "shard-retrieve", "outbound", true, null);
                     }

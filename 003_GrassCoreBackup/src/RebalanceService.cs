@@ -251,10 +251,9 @@ public class RebalanceService : IDisposable
             if (shardData is not null)
             {
                 // If two records share an index, the later successful fetch replaces the earlier
-                // one but downloadCount still rises twice, so the count can exceed the number of
-                // distinct slots filled.
+                // one, and only the first counts, so the count is of distinct slots filled.
+                if (downloadedShards[shardRecord.ShardIndex] is null) downloadCount++;
                 downloadedShards[shardRecord.ShardIndex] = shardData;
-                downloadCount++;
             }
         }
 
@@ -481,7 +480,7 @@ public class RebalanceService : IDisposable
                             // The new copy is recorded before the old assignment is removed, so a
                             // failure between the two leaves an extra record rather than a lost
                             // one.
-                            await _shardRepo.RecordShardAsync(fileHash, shardIdx, targetPeer.PeerId, shardData.Length);
+                            await _shardRepo.RecordShardAsync(fileHash, shardIdx, targetPeer.PeerId, shardData.Length, expectedHash);
                             await _shardRepo.RemoveShardAssignmentAsync(fileHash, shardIdx, fromPeerId);
                             movedCount++;
                             targetIdx++;

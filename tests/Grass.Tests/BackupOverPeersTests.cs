@@ -83,6 +83,34 @@ public class BackupOverPeersTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task RebalanceCountsEachShardOnceAndMovedShardsKeepTheirHash()
+    {
+        var result = await BackUpAsync(new BackupCoordinator(_owner.Transport, _peers, _owner.Store, _masterKey, _owner.Identity.PeerId));
+        var repo = new ShardRepositoryAdapter(new ShardManager(_owner.Temp.Db));
+        var rebalance = new RebalanceService(_owner.Transport, _peers, _owner.Store, _masterKey, _owner.Identity.PeerId, repo);
+        PeerNode HolderOf(ShardDistributionEntry e) => _hosts.Single(h => h.Identity.PeerId == e.PeerId);
+
+        // Seven shards, one of them also kept by the owner: eight fetches, seven shards.
+        var seven = result.Entries.Take(7).ToList();
+        foreach (var entry in seven)
+            await repo.RecordShardAsync(result.FileHash, entry.ShardIndex, entry.PeerId, 100, entry.ShardHash);
+        await _owner.Store.StoreAsync(result.FileHash, seven[0].ShardIndex, (await HolderOf(seven[0]).Store.RetrieveAsync(result.FileHash, seven[0].ShardIndex))!);
+        await repo.RecordShardAsync(result.FileHash, seven[0].ShardIndex, _owner.Identity.PeerId, 100, seven[0].ShardHash);
+        var cycle = await rebalance.RunCycleAsync();
+        Assert.Equal((RebalanceStatus.Healthy, 1), (cycle.Status, cycle.InsufficientShardsCount));
+
+        // Every shard on the first host: two move, and their new records keep the hash.
+        var file = "moved";
+        foreach (var entry in result.Entries)
+        {
+            await _hosts[0].Store.StoreAsync(file, entry.ShardIndex, (await HolderOf(entry).Store.RetrieveAsync(result.FileHash, entry.ShardIndex))!);
+            await repo.RecordShardAsync(file, entry.ShardIndex, _hosts[0].Identity.PeerId, 100, entry.ShardHash);
+        }
+        Assert.Equal(2, await rebalance.ProactiveRebalanceAsync(file));
+        Assert.All(await repo.GetShardsForFileAsync(file), s => Assert.NotNull(s.ShardHash));
+    }
+
+    [Fact]
     public async Task CleanupDeletesStaleShardsFromThePeerHoldingThem()
     {
         var holder = _hosts[1];
