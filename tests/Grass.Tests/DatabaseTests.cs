@@ -38,34 +38,43 @@ public class DatabaseTests : IDisposable
     [Fact]
     public async Task OldSchemaIsMigratedToCurrentVersion()
     {
-        var path = Path.Combine(_temp.Dir, "old.db");
-        var db = new GrassDatabase(path, _key);
-        using (var conn = db.CreateConnection())
-        using (var cmd = conn.CreateCommand())
+        // Version 3: backup_shards without stale_at and shard_hash, conflicts without remote_peer_id.
+        const string BackupShards = """
+            CREATE TABLE backup_shards (id INTEGER PRIMARY KEY AUTOINCREMENT, file_hash TEXT NOT NULL,
+                shard_index INTEGER NOT NULL, peer_id TEXT NOT NULL, shard_size INTEGER NOT NULL,
+                status TEXT NOT NULL DEFAULT 'pending', created_at TEXT NOT NULL DEFAULT (datetime('now')),
+                verified_at TEXT, UNIQUE(file_hash, shard_index, peer_id));
+            INSERT INTO backup_shards (file_hash, shard_index, peer_id, shard_size, status) VALUES ('h', 0, 'p', 10, 'stored');
+            """;
+        GrassDatabase Migrate(string name, string extraSql)
         {
-            // Version 3: backup_shards without stale_at and shard_hash, conflicts without remote_peer_id.
-            cmd.CommandText = """
-                CREATE TABLE schema_version (version INTEGER NOT NULL, applied_at TEXT NOT NULL DEFAULT (datetime('now')));
-                INSERT INTO schema_version (version) VALUES (3);
-                CREATE TABLE backup_shards (id INTEGER PRIMARY KEY AUTOINCREMENT, file_hash TEXT NOT NULL,
-                    shard_index INTEGER NOT NULL, peer_id TEXT NOT NULL, shard_size INTEGER NOT NULL,
-                    status TEXT NOT NULL DEFAULT 'pending', created_at TEXT NOT NULL DEFAULT (datetime('now')),
-                    verified_at TEXT, UNIQUE(file_hash, shard_index, peer_id));
-                INSERT INTO backup_shards (file_hash, shard_index, peer_id, shard_size, status) VALUES ('h', 0, 'p', 10, 'stored');
-                CREATE TABLE conflicts (id INTEGER PRIMARY KEY AUTOINCREMENT, file_path TEXT NOT NULL,
-                    local_version TEXT NOT NULL, remote_version TEXT NOT NULL, resolved INTEGER NOT NULL DEFAULT 0,
-                    created_at TEXT NOT NULL DEFAULT (datetime('now')));
-                """;
-            cmd.ExecuteNonQuery();
+            var path = Path.Combine(_temp.Dir, name);
+            using (var conn = new GrassDatabase(path, _key).CreateConnection())
+            using (var cmd = conn.CreateCommand())
+            {
+                cmd.CommandText = """
+                    CREATE TABLE schema_version (version INTEGER NOT NULL, applied_at TEXT NOT NULL DEFAULT (datetime('now')));
+                    INSERT INTO schema_version (version) VALUES (3);
+                    CREATE TABLE conflicts (id INTEGER PRIMARY KEY AUTOINCREMENT, file_path TEXT NOT NULL,
+                        local_version TEXT NOT NULL, remote_version TEXT NOT NULL, resolved INTEGER NOT NULL DEFAULT 0,
+                        created_at TEXT NOT NULL DEFAULT (datetime('now')));
+                    """ + extraSql;
+                cmd.ExecuteNonQuery();
+            }
+            var db = new DatabaseInitializer(path, _key).Initialize();
+            using (var conn = db.CreateConnection())
+                Assert.Equal(SchemaBuilder.CurrentVersion, MigrationRunner.GetCurrentVersion(conn));
+            return db;
         }
 
-        db = new DatabaseInitializer(path, _key).Initialize();
-
-        using (var conn = db.CreateConnection())
-            Assert.Equal(SchemaBuilder.CurrentVersion, MigrationRunner.GetCurrentVersion(conn));
+        var db = Migrate("old.db", BackupShards);
         Assert.Equal("stored", await db.ExecuteScalarAsync(
             "SELECT status FROM backup_shards WHERE stale_at IS NULL AND shard_hash IS NULL"));
         Assert.Equal(0L, await db.ExecuteScalarAsync("SELECT COUNT(remote_peer_id) FROM conflicts"));
         Assert.Equal(0L, await db.ExecuteScalarAsync("SELECT COUNT(*) FROM sync_filters"));
+
+        // A version-3 database that never had backup_shards gets it, with the later columns.
+        db = Migrate("older.db", "");
+        Assert.Equal(0L, await db.ExecuteScalarAsync("SELECT COUNT(stale_at) + COUNT(shard_hash) FROM backup_shards"));
     }
 }

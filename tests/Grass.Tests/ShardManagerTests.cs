@@ -38,9 +38,12 @@ public class ShardManagerTests : IDisposable
         await StoreAsync("weak", 8, "w");
         await _shards.MarkPeerShardsLostAsync("w0");
         await _shards.AssignShardAsync("weak", 9, "w9", 100); // pending does not count
+        await StoreAsync("dup", 7, "d");
+        await StoreAsync("dup", 1, "e"); // shard 0 again: eight rows, seven shards
 
-        Assert.Equal(["weak"], await _shards.GetUnderReplicatedFilesAsync(8));
+        Assert.Equal(["dup", "weak"], (await _shards.GetUnderReplicatedFilesAsync(8)).Order());
         Assert.False(await _shards.CanReconstructAsync("weak"));
+        Assert.False(await _shards.CanReconstructAsync("dup"));
         Assert.True(await _shards.CanReconstructAsync("healthy"));
     }
 

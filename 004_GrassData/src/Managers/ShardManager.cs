@@ -83,9 +83,9 @@ public class ShardManager
     /// </summary>
     public async Task<int> GetAvailableShardCountAsync(string fileHash)
     {
-        // Counts rows, not distinct indexes: shard 3 held on peers A and B counts as 2.
+        // Counts distinct indexes, not rows: shard 3 held on peers A and B counts once.
         return Convert.ToInt32(await _db.ExecuteScalarAsync(
-            "SELECT COUNT(*) FROM backup_shards WHERE file_hash = @hash AND status IN ('stored', 'verified')",
+            "SELECT COUNT(DISTINCT shard_index) FROM backup_shards WHERE file_hash = @hash AND status IN ('stored', 'verified')",
             new SqliteParameter("@hash", fileHash)));
     }
 
@@ -175,13 +175,14 @@ public class ShardManager
     /// </summary>
     public async Task<List<string>> GetUnderReplicatedFilesAsync(int threshold = 8)
     {
-        // Only files with at least one row appear. A file whose rows are all 'lost' sums to 0 and
-        // is listed, but a file with no rows at all never is.
+        // Only files with at least one row appear. A file whose rows are all 'lost' counts 0 and
+        // is listed, but a file with no rows at all never is. Distinct indexes are counted, so a
+        // shard held on two peers counts once.
         return await _db.QueryAsync(
             """
             SELECT file_hash FROM backup_shards
             GROUP BY file_hash
-            HAVING SUM(CASE WHEN status IN ('stored', 'verified') THEN 1 ELSE 0 END) < @threshold
+            HAVING COUNT(DISTINCT CASE WHEN status IN ('stored', 'verified') THEN shard_index END) < @threshold
             """,
             reader => reader.GetString(0),
             new SqliteParameter("@threshold", threshold));

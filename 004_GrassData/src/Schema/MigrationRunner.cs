@@ -29,6 +29,10 @@ public static class MigrationRunner
     {
         var current = GetCurrentVersion(conn);
 
+        // Runs before the numbered steps, so that a database missing tables or columns is
+        // repaired, whatever version it reports, before they alter those tables.
+        EnsureAllTablesExist(conn);
+
         // Versions 2 and 3 only record the version number and change nothing in the schema.
         if (current < 2)
         {
@@ -54,10 +58,6 @@ public static class MigrationRunner
             AddColumnIfMissing(conn, "backup_shards", "shard_hash", "TEXT");
             SetVersion(conn, 5);
         }
-
-        // Runs after the numbered steps so a database missing tables or columns is repaired
-        // whatever version it reports.
-        EnsureAllTablesExist(conn);
     }
 
     /// <summary>
