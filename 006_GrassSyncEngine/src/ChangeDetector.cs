@@ -271,8 +271,10 @@ namespace Grass.SyncEngine
             if (ExcludeFilter?.Invoke(relativePath) == true)
                 return;
             // The pending entry is keyed by the new path only. An earlier pending entry under the
-            // old path stays separate and is raised on its own.
+            // old path goes with the rename, and a rename it held carries on from its first path.
             var oldRelativePath = Path.GetRelativePath(_syncRoot, e.OldFullPath);
+            if (_pending.TryRemove(oldRelativePath, out var moved) && moved.ChangeType == FileChangeType.Renamed)
+                oldRelativePath = moved.OldRelativePath!;
 
             _pending.AddOrUpdate(relativePath, _ => new DebounceEntry
             {
@@ -300,10 +302,14 @@ namespace Grass.SyncEngine
             if (_running && !_disposed)
             {
                 Log?.Invoke("[FSWatcher] Restarting watcher after error...");
-                // Stop clears _pending, so changes queued before the error are lost when the
-                // watcher restarts.
+                // Stop clears _pending. Every file is queued again, since the error may have lost
+                // events that no entry holds, and the changes queued before it are put back.
+                var held = _pending.ToArray();
                 Stop();
                 Start();
+                foreach (var file in Directory.EnumerateFiles(_syncRoot, "*", SearchOption.AllDirectories))
+                    OnChanged(this, new FileSystemEventArgs(WatcherChangeTypes.Changed, Path.GetDirectoryName(file)!, Path.GetFileName(file)));
+                foreach (var (path, entry) in held) _pending[path] = entry;
                 Log?.Invoke("[FSWatcher] Watcher restarted.");
             }
         }
@@ -464,6 +470,13 @@ namespace Grass.SyncEngine
                             OldRelativePath = entry.OldRelativePath,
                             IsDirectory = entry.IsDirectory
                         });
+                    }
+                    catch (IOException ex)
+                    {
+                        // The file is still held open: the entry waits for another quiet window.
+                        Log?.Invoke($"[FSWatcher] {entry.RelativePath} is in use, retried later: {ex.Message}");
+                        entry.LastEventUtc = DateTime.UtcNow;
+                        _pending.TryAdd(entry.RelativePath, entry);
                     }
                     catch (Exception ex)
                     {

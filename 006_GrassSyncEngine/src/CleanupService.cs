@@ -87,9 +87,10 @@ namespace Grass.SyncEngine
             {
                 await RunCleanupAsync();
             }
-            catch
+            catch (Exception ex)
             {
                 // Cleanup is non-critical, don't crash
+                Log?.Invoke($"[Cleanup] Cleanup failed: {ex.Message}");
             }
         }
 

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Reflection;
 using Grass.Core.Models;
 using Grass.SyncEngine;
 
@@ -46,6 +47,48 @@ public class SyncPartsTests : IDisposable
         var change = Assert.Single(events);
         Assert.Equal(("doc.txt", FileChangeType.Created), (change.RelativePath, change.ChangeType));
         Assert.Equal(Convert.ToHexString(System.Security.Cryptography.SHA256.HashData("version 4"u8)).ToLowerInvariant(), change.Sha256Hash);
+    }
+
+    [Fact]
+    public async Task ChangeDetectorKeepsAndRescansChangesWhenItsWatcherFails()
+    {
+        var events = new ConcurrentQueue<FileChangeEventArgs>();
+        Write("missed.txt", "no event seen");
+        using var detector = new ChangeDetector(_root, TimeSpan.FromMilliseconds(300));
+        detector.FileChanged += (_, e) => events.Enqueue(e);
+        detector.Start();
+
+        // The watcher's buffer overflows while a change waits.
+        Write("queued.txt", "q");
+        await Task.Delay(200);
+        var watcher = (FileSystemWatcher)typeof(ChangeDetector).GetField("_watcher", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(detector)!;
+        typeof(FileSystemWatcher).GetMethod("OnError", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(watcher, [new ErrorEventArgs(new InternalBufferOverflowException())]);
+        await Task.Delay(1500);
+        Assert.Equal(["Created queued.txt True", "Modified missed.txt True"],
+            events.Select(e => $"{e.ChangeType} {e.RelativePath} {e.Sha256Hash != null}").Order());
+    }
+
+    [Fact]
+    public async Task ChangeDetectorRaisesALockedFileOnceFreeAndARenamedNewFileOnce()
+    {
+        var events = new ConcurrentQueue<FileChangeEventArgs>();
+        using var detector = new ChangeDetector(_root, TimeSpan.FromMilliseconds(300));
+        detector.FileChanged += (_, e) => events.Enqueue(e);
+        detector.Start();
+
+        // A new file renamed within the window, and a file held open through every hash attempt.
+        Write("draft.txt", "d");
+        File.Move(Path.Combine(_root, "draft.txt"), Path.Combine(_root, "final.txt"));
+        using (var locked = new FileStream(Path.Combine(_root, "locked.txt"), FileMode.Create, FileAccess.Write, FileShare.None))
+        {
+            locked.Write("held"u8);
+            locked.Flush();
+            await Task.Delay(2000);
+        }
+        await Task.Delay(1500);
+        Assert.Equal(["Created locked.txt  True", "Renamed final.txt draft.txt True"],
+            events.Select(e => $"{e.ChangeType} {e.RelativePath} {e.OldRelativePath} {e.Sha256Hash != null}").Order());
     }
 
     [Fact]
