@@ -517,6 +517,7 @@ public partial class App : Application
         _upnpRenewalTimer?.Dispose(); _upnpRenewalTimer = null;
         _updateCheckTimer?.Dispose(); _updateCheckTimer = null;
         _capacityCheckTimer?.Dispose(); _capacityCheckTimer = null;
+        _reannounceTimer?.Dispose(); _reannounceTimer = null;
 
         // Release UPnP mapping (best-effort, gateway may not respond)
         if (AppServices.UpnpMapper != null && AppServices.GrpcPort > 0)
@@ -1437,8 +1438,11 @@ public partial class App : Application
         {
             await AppServices.GrpcServer.StartAsync();
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            // Startup stops here, so no server that is not running is advertised or mapped.
+            Log($"[gRPC] Server failed to start: {ex.Message}");
+            throw;
         }
 
     }
@@ -1513,8 +1517,13 @@ public partial class App : Application
         {
             await engine.StartAsync();
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            // Unpublished, so that no remote change or reconcile reaches an engine that is not
+            // running; the pages then show it as not running.
+            Log($"[Sync] Engine failed to start: {ex.Message}");
+            AppServices.SyncEngine = null;
+            engine.Dispose();
         }
     }
 

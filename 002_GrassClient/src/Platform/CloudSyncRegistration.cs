@@ -38,7 +38,8 @@ public static class CloudSyncRegistration
     /// </summary>
     private static string GetSyncRootId()
     {
-        var sid = System.Security.Principal.WindowsIdentity.GetCurrent().User!.Value;
+        using var identity = System.Security.Principal.WindowsIdentity.GetCurrent();
+        var sid = identity.User!.Value;
         return $"Grass!{sid}!Personal";
     }
 

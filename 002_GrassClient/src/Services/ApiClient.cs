@@ -274,7 +274,8 @@ public class ApiClient
             $"api/updates/download/{Uri.EscapeDataString(version)}",
             HttpCompletionOption.ResponseHeadersRead);
         // This path does no token refresh; any non-success status, 401 included, throws
-        // HttpRequestException.
+        // HttpRequestException, after the response is released.
+        if (!response.IsSuccessStatusCode) response.Dispose();
         response.EnsureSuccessStatusCode();
         return await response.Content.ReadAsStreamAsync();
     }

@@ -25,11 +25,11 @@ public partial class PeersPage : Page
             try
             {
                 // Peers load before the timer starts, so the first tick comes 30 seconds after the
-                // first load, not sooner.
+                // first load, not sooner; a failed load still starts it.
                 await LoadAsync();
-                StartAutoRefresh();
             }
             catch (Exception ex) { App.Log($"[PeersPage] LoadAsync FAILED: {ex}"); }
+            StartAutoRefresh();
         };
         Unloaded += (_, _) => StopAutoRefresh();
     }
@@ -375,8 +375,9 @@ public partial class PeersPage : Page
     {
         // Disabling the button stops a second manual reload from starting while one is running.
         RefreshBtn.IsEnabled = false;
-        await LoadAsync();
-        RefreshBtn.IsEnabled = true;
+        try { await LoadAsync(); }
+        catch (Exception ex) { App.Log($"[PeersPage] Refresh FAILED: {ex}"); }
+        finally { RefreshBtn.IsEnabled = true; }
     }
 
     /// <summary>

@@ -213,8 +213,9 @@ public partial class SyncStatusPage : Page
     private async void Refresh_Click(object sender, RoutedEventArgs e)
     {
         RefreshBtn.IsEnabled = false;
-        await LoadAsync();
-        RefreshBtn.IsEnabled = true;
+        try { await LoadAsync(); }
+        catch (Exception ex) { App.Log($"[SyncStatusPage] Refresh FAILED: {ex}"); }
+        finally { RefreshBtn.IsEnabled = true; }
     }
 
     /// <summary>
