@@ -471,10 +471,10 @@ namespace Grass.SyncEngine
                             IsDirectory = entry.IsDirectory
                         });
                     }
-                    catch (IOException ex)
+                    catch (IOException)
                     {
-                        // The file is still held open: the entry waits for another quiet window.
-                        Log?.Invoke($"[FSWatcher] {entry.RelativePath} is in use, retried later: {ex.Message}");
+                        // The file is still held open: the entry waits for another quiet window,
+                        // unlogged, since a file may stay open for hours.
                         entry.LastEventUtc = DateTime.UtcNow;
                         _pending.TryAdd(entry.RelativePath, entry);
                     }
