@@ -301,11 +301,13 @@ public sealed class GrassSyncEngine : IDisposable
     private async Task<ManifestEntry?> RecordLocalContentAsync(string path)
     {
         var fullPath = FullPath(path);
-        if (!File.Exists(fullPath)) return null;
-        var sha256 = await ChangeDetector.ComputeSha256Async(fullPath);
         await _manifestLock.WaitAsync();
         try
         {
+            // Read under the lock, as a peer's version is applied under it: the file and its row
+            // then agree, and a version taken meanwhile is not seen as a local edit.
+            if (!File.Exists(fullPath)) return null;
+            var sha256 = await ChangeDetector.ComputeSha256Async(fullPath);
             var existing = await ManifestManager.GetByPathAsync(path);
             if (existing?.Sha256Hash == sha256) return null;
             var entry = new ManifestEntry

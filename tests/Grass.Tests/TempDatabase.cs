@@ -19,9 +19,21 @@ public sealed class TempDatabase : IDisposable
         Db.ExecuteAsync($"UPDATE {table} SET {column} = datetime('now', @offset)",
             new SqliteParameter("@offset", $"-{(long)age.TotalSeconds} seconds"));
 
+    /// <summary>
+    /// Tries again for a moment: a disposed engine does not wait for its running operations, and a
+    /// late write of theirs opens the database again while the folder is being deleted.
+    /// </summary>
     public void Dispose()
     {
-        SqliteConnection.ClearAllPools();
-        Directory.Delete(Dir, true);
+        for (var attempt = 1; ; attempt++)
+        {
+            SqliteConnection.ClearAllPools();
+            try
+            {
+                Directory.Delete(Dir, true);
+                return;
+            }
+            catch (IOException) when (attempt < 5) { Thread.Sleep(200); }
+        }
     }
 }
