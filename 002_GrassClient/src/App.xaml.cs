@@ -925,7 +925,7 @@ public partial class App : Application
                         {
                             ExcludePeerId = AppServices.Identity.PeerId,
                             CurrentPeers = [],
-                            NeededCount = 16,
+                            NeededCount = ErasureCoding.TotalShards,
                             ShardSizeBytes = 64L * 1024 * 1024
                         });
                         if (result.Success && result.Data != null)
@@ -1628,7 +1628,7 @@ public partial class App : Application
             {
                 ExcludePeerId = AppServices.Identity!.PeerId,
                 CurrentPeers = currentPeers,
-                NeededCount = 16,
+                NeededCount = ErasureCoding.TotalShards,
                 ShardSizeBytes = shardSize
             };
             var result = await AppServices.Api.GetMarketplacePeersAsync(request);
