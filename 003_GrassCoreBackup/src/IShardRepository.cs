@@ -6,7 +6,7 @@ namespace Grass.Core.Backup;
 /// </summary>
 public interface IShardRepository
 {
-    Task<List<string>> GetUnderReplicatedFilesAsync(int threshold = 8);
+    Task<List<string>> GetUnderReplicatedFilesAsync(int threshold = ErasureCoding.DataShards);
     Task<List<string>> GetAllBackedUpFileHashesAsync();
     Task<List<ShardRecord>> GetShardsForFileAsync(string fileHash);
     Task RecordShardAsync(string fileHash, int shardIndex, string peerId, int shardSize, string? shardHash = null);

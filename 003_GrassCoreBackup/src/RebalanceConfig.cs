@@ -30,12 +30,12 @@ public class RebalanceConfig
     /// <summary>
     /// Target shard count — always 16 (8 data + 8 parity).
     /// </summary>
-    public int TargetShardCount => 16;
+    public int TargetShardCount => ErasureCoding.TotalShards;
 
     /// <summary>
     /// Minimum shards needed to reconstruct the file (erasure coding guarantee).
     /// </summary>
-    public int MinShardsForReconstruction => 8;
+    public int MinShardsForReconstruction => ErasureCoding.DataShards;
 
     /// <summary>
     /// Maximum retry attempts per peer before giving up.

@@ -302,7 +302,7 @@ public class RebalanceService : IDisposable
         // The 8 data plus 8 parity layout here must match ErasureCoding, since indices 0 to
         // TotalShards-1 are used as codec slot positions; any 8 present slots are enough to
         // rebuild the rest.
-        var rs = ReedSolomon.NET.ReedSolomon.Create(8, 8);
+        var rs = ReedSolomon.NET.ReedSolomon.Create(ErasureCoding.DataShards, ErasureCoding.ParityShards);
         // DecodeMissing fills every slot whose flag is false in place, parity included, so
         // rsShards[missingIdx] below holds the rebuilt bytes for any missing index; present slots
         // are left as fetched.
