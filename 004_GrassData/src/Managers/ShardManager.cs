@@ -1,4 +1,5 @@
 using Microsoft.Data.Sqlite;
+using Grass.Core.Backup;
 using Grass.Core.Models;
 
 namespace Grass.Data.Managers;
@@ -95,8 +96,7 @@ public class ShardManager
     public async Task<bool> CanReconstructAsync(string fileHash)
     {
         var available = await GetAvailableShardCountAsync(fileHash);
-        // The 8 here matches the default threshold of GetUnderReplicatedFilesAsync.
-        return available >= 8;
+        return available >= ErasureCoding.DataShards;
     }
 
     /// <summary>
@@ -173,7 +173,7 @@ public class ShardManager
     /// <summary>
     /// Gets file hashes that have fewer than the target number of shards.
     /// </summary>
-    public async Task<List<string>> GetUnderReplicatedFilesAsync(int threshold = 8)
+    public async Task<List<string>> GetUnderReplicatedFilesAsync(int threshold = ErasureCoding.DataShards)
     {
         // Only files with at least one row appear. A file whose rows are all 'lost' counts 0 and
         // is listed, but a file with no rows at all never is. Distinct indexes are counted, so a

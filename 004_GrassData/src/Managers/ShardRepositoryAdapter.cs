@@ -13,7 +13,7 @@ public class ShardRepositoryAdapter : IShardRepository
         _manager = manager;
     }
 
-    public async Task<List<string>> GetUnderReplicatedFilesAsync(int threshold = 8)
+    public async Task<List<string>> GetUnderReplicatedFilesAsync(int threshold = ErasureCoding.DataShards)
     {
         return await _manager.GetUnderReplicatedFilesAsync(threshold);
     }
