@@ -681,8 +681,7 @@ public partial class App : Application
         // than the 30 s period.
         foreach (var peer in peerConn.GetDiscoveredPeers())
         {
-            var outboundOk = peer.OutboundReachable;
-            if (outboundOk)
+            if (peer.OutboundReachable)
             {
                 try
                 {
